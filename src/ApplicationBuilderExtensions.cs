@@ -138,7 +138,7 @@ namespace GALREVAN.FileUploadTusIntegration.Business
             // Serve the files from the disk store
             app.Use(async (context, next) =>
             {
-                if (context.Request.Path.StartsWithSegments(new PathString("/files"), StringComparison.Ordinal, out var remainingPath))
+                if (context.Request.Path.StartsWithSegments(new PathString(proxyPath + "/files"), StringComparison.Ordinal, out var remainingPath))
                 {
                     var fileId = remainingPath.Value.TrimStart('/');
                     if (!string.IsNullOrEmpty(fileId))
