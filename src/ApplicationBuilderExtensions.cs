@@ -143,6 +143,12 @@ namespace GALREVAN.FileUploadTusIntegration.Business
                     var fileId = remainingPath.Value.TrimStart('/');
                     if (!string.IsNullOrEmpty(fileId))
                     {
+                        if (context.Request.Headers["apiKey"].ToString() != configuration["Authentication:APIKey:Password"] && context.User.Identity?.IsAuthenticated != true)
+                        {
+                            context.Response.StatusCode = 401;
+                            return;
+                        }
+
                         var store = new TusDiskStore("files", true);
                         var file = await store.GetFileAsync(fileId, context.RequestAborted);
 
@@ -159,10 +165,11 @@ namespace GALREVAN.FileUploadTusIntegration.Business
                                                             ? metadata["contentType"].GetString(System.Text.Encoding.UTF8)
                                                             : "application/octet-stream";
 
+                        context.Response.Headers.ContentDisposition = "attachment";
                         if (metadata.ContainsKey("name"))
                         {
                             var fileName = metadata["name"].GetString(System.Text.Encoding.UTF8);
-                            context.Response.Headers.Add("Content-Disposition", $"attachment; filename=\"{fileName}\"");
+                            context.Response.Headers.ContentDisposition = $"attachment; filename=\"{fileName}\"";
                         }
 
                         var fileStream = await file.GetContentAsync(context.RequestAborted);

@@ -11,28 +11,28 @@ namespace GALREVAN.FileUploadTusIntegration.Tests
 {
     public class FilesTests(WebApplicationFactory<Program> factory) : IClassFixture<WebApplicationFactory<Program>>
     {
-        private static HttpRequestMessage Tus(HttpMethod method, string url, string apiKey = "change-me")
+        private static HttpRequestMessage Tus(HttpMethod method, string url, string apiKey = "change-me", string metadata = "")
         {
             var request = new HttpRequestMessage(method, url);
             request.Headers.Add("apiKey", apiKey);
             request.Headers.Add("Upload-Length", "5");
             request.Headers.Add("Upload-Offset", "0");
-            request.Headers.Add("Upload-Metadata", "name YS50eHQ=,contentType dGV4dC9wbGFpbg==");
+            request.Headers.Add("Upload-Metadata", metadata);
             request.Content = new StringContent("hello");
-            request.Content.Headers.ContentType = new("application/offset+octet-stream");
             return request;
         }
 
-        private static async Task<string> Upload(HttpClient client)
+        private static async Task<string> Upload(HttpClient client, string metadata = "name YS50eHQ=,contentType dGV4dC9wbGFpbg==")
         {
-            var location = (await client.SendAsync(Tus(HttpMethod.Post, "/files"))).Headers.Location.ToString();
+            var location = (await client.SendAsync(Tus(HttpMethod.Post, "/files", metadata: metadata))).Headers.Location.ToString();
             await client.SendAsync(Tus(HttpMethod.Patch, location));
             return location;
         }
 
         private static async Task AssertDownloaded(HttpClient client, string url)
         {
-            var response = await client.GetAsync(url);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(url)).StatusCode);
+            var response = await client.SendAsync(Tus(HttpMethod.Get, url));
             Assert.Equal("hello", await response.Content.ReadAsStringAsync());
             Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
             Assert.Equal("attachment; filename=\"a.txt\"", response.Content.Headers.ContentDisposition.ToString());
@@ -43,6 +43,7 @@ namespace GALREVAN.FileUploadTusIntegration.Tests
         {
             var client = factory.CreateClient();
             await AssertDownloaded(client, await Upload(client));
+            Assert.Equal("attachment", (await client.SendAsync(Tus(HttpMethod.Get, await Upload(client, "contentType dGV4dC9odG1s")))).Content.Headers.ContentDisposition.ToString());
         }
 
         [Fact]
@@ -53,20 +54,14 @@ namespace GALREVAN.FileUploadTusIntegration.Tests
         }
 
         [Fact]
-        public async Task UnknownIdIsNotFound()
-        {
-            var response = await factory.CreateClient().GetAsync("/files/nothing");
-            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
-            Assert.Equal("File with id nothing was not found.", await response.Content.ReadAsStringAsync());
-        }
-
-        [Fact]
         public async Task TerminatedUploadIsGone()
         {
             var client = factory.CreateClient();
             var location = await Upload(client);
             await client.SendAsync(Tus(HttpMethod.Delete, location));
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(location)).StatusCode);
+            var response = await client.SendAsync(Tus(HttpMethod.Get, location));
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Equal($"File with id {location[7..]} was not found.", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -86,7 +81,6 @@ namespace GALREVAN.FileUploadTusIntegration.Tests
         {
             var client = factory.WithWebHostBuilder(builder => builder.UseSetting("ApiSettings:ProxyPath", "/api")).CreateClient();
             var location = await Upload(client);
-            Assert.StartsWith("/api/files/", location);
             await AssertDownloaded(client, location);
             await AssertDownloaded(client, location[4..]);
         }

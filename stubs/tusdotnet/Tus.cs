@@ -21,83 +21,83 @@ namespace tusdotnet
     {
         public static IApplicationBuilder UseTus(this IApplicationBuilder app, Func<HttpContext, DefaultTusConfiguration> configurationFactory)
         {
-            return app.Use(async (context, next) =>
-            {
-                var config = configurationFactory(context);
-                var events = config.Events;
-                var request = context.Request;
-                var headers = context.Response.Headers;
-                var method = request.Method;
-                var id = request.Path.StartsWithSegments(config.UrlPath, out var rest) ? rest.Value.Trim('/') : null;
-                if (id == null || (id == "" ? method != "POST" : method != "HEAD" && method != "PATCH" && method != "DELETE"))
-                {
-                    await next();
-                    return;
-                }
-
-                headers["Tus-Resumable"] = "1.0.0";
-                var status = await Run(events.OnAuthorizeAsync, context, 0);
-                if (status == 0 && id == "")
-                {
-                    status = !long.TryParse(request.Headers["Upload-Length"], out var length) || length < 0 ? 400
-                        : length > (config.MaxAllowedUploadSizeInBytesLong ?? config.MaxAllowedUploadSizeInBytes) ? 413
-                        : await Run(events.OnBeforeCreateAsync, context, 0);
-                    if (status == 0)
-                    {
-                        var expires = (DateTimeOffset.UtcNow + config.Expiration.Timeout).ToString("R");
-                        headers.Location = config.UrlPath + "/" + await config.Store.CreateFileAsync(length, expires, request.Headers["Upload-Metadata"], context.RequestAborted);
-                        headers["Upload-Expires"] = expires;
-                        status = await Run(events.OnCreateCompleteAsync, context, 201);
-                    }
-                }
-                else if (status == 0)
-                {
-                    var file = (TusDiskFile)await config.Store.GetFileAsync(id, context.RequestAborted);
-                    if (file == null || file.IsExpired)
-                    {
-                        status = 404;
-                    }
-                    else if (method == "DELETE")
-                    {
-                        status = await Run(events.OnBeforeDeleteAsync, context, 0);
-                        if (status == 0)
-                        {
-                            file.Delete();
-                            status = await Run(events.OnDeleteCompleteAsync, context, 204);
-                        }
-                    }
-                    else if (method == "HEAD")
-                    {
-                        status = 200;
-                        headers.CacheControl = "no-store";
-                        headers["Upload-Length"] = file.Info[0];
-                        headers["Upload-Metadata"] = file.Info[2];
-                    }
-                    else if (request.Headers["Upload-Offset"] != file.Offset.ToString())
-                    {
-                        status = 409;
-                    }
-                    else
-                    {
-                        context.Features.Get<IHttpMaxRequestBodySizeFeature>()?.MaxRequestBodySize = file.Length - file.Offset;
-
-                        using (var stream = new FileStream(file.Path, FileMode.Append))
-                        {
-                            await request.Body.CopyToAsync(stream, context.RequestAborted);
-                        }
-
-                        headers["Upload-Expires"] = file.Info[1];
-                        status = file.Offset == file.Length ? await Run(events.OnFileCompleteAsync, context, 204) : 204;
-                    }
-
-                    headers["Upload-Offset"] = file?.Offset.ToString();
-                }
-
-                context.Response.StatusCode = status;
-            });
+            return app.Use((context, next) => Handle(context, next, configurationFactory(context)));
         }
 
-        // Runs an event: the status it failed the request with, else the given one.
+        private static async Task Handle(HttpContext context, Func<Task> next, DefaultTusConfiguration config)
+        {
+            var events = config.Events;
+            var request = context.Request;
+            var headers = context.Response.Headers;
+            var method = request.Method;
+            var id = request.Path.StartsWithSegments(config.UrlPath, out var rest) ? rest.Value.Trim('/') : null;
+            if (id == null || (id == "" ? method != "POST" : method != "HEAD" && method != "PATCH" && method != "DELETE"))
+            {
+                await next();
+                return;
+            }
+
+            headers["Tus-Resumable"] = "1.0.0";
+            var status = await Run(events.OnAuthorizeAsync, context, 0);
+            if (status == 0 && id == "")
+            {
+                status = !long.TryParse(request.Headers["Upload-Length"], out var length) || length < 0 ? 400
+                    : length > (config.MaxAllowedUploadSizeInBytesLong ?? config.MaxAllowedUploadSizeInBytes) ? 413
+                    : await Run(events.OnBeforeCreateAsync, context, 0);
+                if (status == 0)
+                {
+                    var expires = (DateTimeOffset.UtcNow + config.Expiration.Timeout).ToString("R");
+                    headers.Location = config.UrlPath + "/" + await config.Store.CreateFileAsync(length, expires, request.Headers["Upload-Metadata"], context.RequestAborted);
+                    headers["Upload-Expires"] = expires;
+                    status = await Run(events.OnCreateCompleteAsync, context, 201);
+                }
+            }
+            else if (status == 0)
+            {
+                var file = (TusDiskFile)await config.Store.GetFileAsync(id, context.RequestAborted);
+                if (file == null || file.IsExpired)
+                {
+                    status = 404;
+                }
+                else if (method == "DELETE")
+                {
+                    status = await Run(events.OnBeforeDeleteAsync, context, 0);
+                    if (status == 0)
+                    {
+                        file.Delete();
+                        status = await Run(events.OnDeleteCompleteAsync, context, 204);
+                    }
+                }
+                else if (method == "HEAD")
+                {
+                    status = 200;
+                    headers.CacheControl = "no-store";
+                    headers["Upload-Length"] = file.Info[0];
+                    headers["Upload-Metadata"] = file.Info[2];
+                }
+                else if (request.Headers["Upload-Offset"] != file.Offset.ToString())
+                {
+                    status = 409;
+                }
+                else
+                {
+                    context.Features.Get<IHttpMaxRequestBodySizeFeature>()?.MaxRequestBodySize = file.Length - file.Offset;
+
+                    using (var stream = new FileStream(file.Path, FileMode.Append))
+                    {
+                        await request.Body.CopyToAsync(stream, context.RequestAborted);
+                    }
+
+                    headers["Upload-Expires"] = file.Info[1];
+                    status = file.Offset == file.Length ? await Run(events.OnFileCompleteAsync, context, 204) : 204;
+                }
+
+                headers["Upload-Offset"] = file?.Offset.ToString();
+            }
+
+            context.Response.StatusCode = status;
+        }
+
         private static async Task<int> Run(Func<TusEventContext, Task> handler, HttpContext httpContext, int status)
         {
             var eventContext = new TusEventContext { HttpContext = httpContext };
@@ -137,7 +137,6 @@ namespace tusdotnet.Models
         public Events Events;
     }
 
-    // A value of Upload-Metadata, whose pairs "key base64value" are comma-separated.
     public class Metadata(byte[] bytes)
     {
         public string GetString(Encoding encoding) => encoding.GetString(bytes);
